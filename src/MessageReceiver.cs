@@ -70,6 +70,17 @@ namespace MQ.Core
             _filters.Add(filter);
         }
 
+        public void AddRoute(string sourceQueue, string targetQueue)
+        {
+            if (string.IsNullOrEmpty(sourceQueue))
+                throw new ArgumentNullException(nameof(sourceQueue));
+            if (string.IsNullOrEmpty(targetQueue))
+                throw new ArgumentNullException(nameof(targetQueue));
+
+            // Every message handled from sourceQueue is then sent on to targetQueue.
+            _router.AddRoute(sourceQueue, targetQueue);
+        }
+
         public void StartReceiving(string queueName, Action<string> handleMessage, bool autoAck = true, bool isPersistent = false)
         {
             if (string.IsNullOrEmpty(queueName))
@@ -152,7 +163,7 @@ namespace MQ.Core
         {
             // This variant always uses manual acknowledgement, whatever the caller wants, and
             // applies the filters a second time inside the handler.
-            StartReceiving(queueName, async message =>
+            StartReceiving(queueName, message =>
             {
                 int retryCount = 0;
                 while (true)
@@ -167,8 +178,6 @@ namespace MQ.Core
                         }
 
                         handleMessage(message);
-                        _metrics.RecordMessageReceived(queueName);
-                        _router.RouteMessage(queueName, message);
                         break;
                     }
                     catch (Exception ex)
@@ -178,11 +187,12 @@ namespace MQ.Core
                         retryCount++;
                         
                         // The count includes the failed attempt, so MaxRetries 3 allows four calls
-                        // in all: the first plus three retries. The fifth failure rethrows.
+                        // in all: the first plus three retries. The fourth failure rethrows.
                         if (retryCount > retryPolicy.MaxRetries)
                             throw;
 
-                        await Task.Delay(retryPolicy.GetRetryInterval(retryCount));
+                        // Waits here, so StartReceiving acknowledges only once the handler succeeds.
+                        Task.Delay(retryPolicy.GetRetryInterval(retryCount)).Wait();
                     }
                 }
             }, autoAck: false);

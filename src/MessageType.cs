@@ -1,0 +1,9 @@
+namespace MQ.Core
+{
+    public enum MessageType
+    {
+        Default,
+        Persistent,
+        Acknowledged
+    }
+}
