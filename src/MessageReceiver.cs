@@ -31,7 +31,7 @@ namespace MQ.Core
         private readonly IConnection _connection;
         private readonly ConcurrentDictionary<string, IModel> _channels;
         private readonly ConcurrentDictionary<string, EventingBasicConsumer> _consumers;
-        private readonly List<IMessageFilter> _filters;
+        private readonly ConcurrentQueue<IMessageFilter> _filters;
         private readonly IMessageLogger _logger;
         private readonly MessageMetrics _metrics;
         private readonly MessageRouter _router;
@@ -53,7 +53,7 @@ namespace MQ.Core
             _connection = factory.CreateConnection();
             _channels = new ConcurrentDictionary<string, IModel>();
             _consumers = new ConcurrentDictionary<string, EventingBasicConsumer>();
-            _filters = new List<IMessageFilter>();
+            _filters = new ConcurrentQueue<IMessageFilter>();
             _logger = logger ?? new ConsoleMessageLogger();
             _metrics = new MessageMetrics();
             // The router sends through the sender singleton, so creating a receiver also opens the
@@ -67,7 +67,7 @@ namespace MQ.Core
                 throw new ArgumentNullException(nameof(filter));
 
             // Filters apply to every queue this receiver consumes, including ones already started.
-            _filters.Add(filter);
+            _filters.Enqueue(filter);
         }
 
         public void AddRoute(string sourceQueue, string targetQueue)
@@ -103,6 +103,7 @@ namespace MQ.Core
                 var consumer = new EventingBasicConsumer(channel);
                 consumer.Received += (model, ea) =>
                 {
+                    bool acked = false;
                     try
                     {
                         var body = ea.Body.ToArray();
@@ -111,8 +112,13 @@ namespace MQ.Core
                         // 应用所有过滤器
                         if (_filters.Any() && !_filters.All(f => f.ShouldProcess(message)))
                         {
-                            // A filtered-out message is not handled, counted, logged, acknowledged
-                            // or forwarded.
+                            // A filtered-out message is not handled, counted, logged or forwarded.
+                            // Without autoAck it is acknowledged, so the broker drops it as with
+                            // autoAck.
+                            if (!autoAck)
+                            {
+                                channel.BasicAck(ea.DeliveryTag, false);
+                            }
                             return;
                         }
 
@@ -126,6 +132,7 @@ namespace MQ.Core
                         if (!autoAck)
                         {
                             channel.BasicAck(ea.DeliveryTag, false);
+                            acked = true;
                         }
 
                         _router.RouteMessage(queueName, message);
@@ -134,7 +141,9 @@ namespace MQ.Core
                     {
                         _logger.LogError(queueName, ex);
                         _metrics.RecordError(queueName);
-                        if (!autoAck)
+                        // A message that is already acknowledged, whose forwarding failed, is not
+                        // nacked: the broker would close the channel for the unknown tag.
+                        if (!autoAck && !acked)
                         {
                             // Requeue is true, so a message whose handler always throws goes back
                             // on the queue and is delivered again.
@@ -217,7 +226,9 @@ namespace MQ.Core
 
         private IModel GetOrCreateChannel(string queueName)
         {
-            return _channels.GetOrAdd(queueName, _ => _connection.CreateModel());
+            // A channel that the broker closed, as after a refused declare, is replaced.
+            return _channels.AddOrUpdate(queueName, _ => _connection.CreateModel(),
+                (_, channel) => channel.IsOpen ? channel : _connection.CreateModel());
         }
 
         public void Close()

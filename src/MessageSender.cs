@@ -73,7 +73,9 @@ namespace MQ.Core
 
         private IModel GetChannel(string queueName)
         {
-            return _channels.GetOrAdd(queueName, _ => _connection.CreateModel());
+            // A channel that the broker closed, as after a refused declare, is replaced.
+            return _channels.AddOrUpdate(queueName, _ => _connection.CreateModel(),
+                (_, channel) => channel.IsOpen ? channel : _connection.CreateModel());
         }
 
         private void KeepConnectionAlive()

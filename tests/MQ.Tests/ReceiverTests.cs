@@ -30,8 +30,11 @@ namespace MQ.Tests
             var handled = new ConcurrentQueue<string>();
             using var receiver = new MessageReceiver(new RabbitMQConfig(), logger);
 
-            receiver.StartReceiving(queue, handled.Enqueue);
+            // The sender declares the queue as not durable, so the broker refuses the durable
+            // declare and closes the channel; starting again must not fail for it.
             Send(queue, "a");
+            Assert.Throws<InvalidOperationException>(() => receiver.StartReceiving(queue, handled.Enqueue, isPersistent: true));
+            receiver.StartReceiving(queue, handled.Enqueue);
             Send(queue, "b");
 
             Broker.WaitUntil(() => logger.Received.Count == 2);
@@ -64,17 +67,45 @@ namespace MQ.Tests
         [Fact]
         public void AddFilter_KeepsRefusedMessagesFromTheHandler()
         {
-            var queue = Broker.NewQueue();
+            string queue = Broker.NewQueue(), manual = Broker.NewQueue();
             var handled = new ConcurrentQueue<string>();
+            using var channel = Broker.Channel();
             using var receiver = new MessageReceiver(new RabbitMQConfig(), new RecordingLogger());
 
             receiver.AddFilter(new RefuseSkipFilter());
             receiver.StartReceiving(queue, handled.Enqueue);
+            receiver.StartReceiving(manual, handled.Enqueue, autoAck: false);
             Send(queue, "skip me");
             Send(queue, "keep");
+            Send(manual, "skip too");
+            Send(manual, "keep too");
 
-            Broker.WaitUntil(() => handled.Count == 1);
-            Assert.Equal(new[] { "keep" }, handled);
+            Broker.WaitUntil(() => handled.Count == 2);
+            Assert.Equal(new[] { "keep", "keep too" }, handled.OrderBy(m => m));
+            // Without autoAck a refused message is acknowledged too, so it does not come back.
+            receiver.StopReceiving(manual);
+            Assert.Equal(0u, channel.QueueDeclarePassive(manual).MessageCount);
+        }
+
+        [Fact]
+        public void AddRoute_AFailedForwardAfterTheAckKeepsTheQueueReceiving()
+        {
+            string queue = Broker.NewQueue(), target = Broker.NewQueue();
+            var logger = new RecordingLogger();
+            using var channel = Broker.Channel();
+            using var receiver = new MessageReceiver(new RabbitMQConfig(), logger);
+
+            // The router declares its targets as not durable, so forwarding to this one fails.
+            channel.QueueDeclare(target, true, false, false);
+            receiver.AddRoute(queue, target);
+            receiver.StartReceiving(queue, message => { }, autoAck: false);
+            Send(queue, "one");
+            Broker.WaitUntil(() => logger.Errors.Count == 1);
+            Send(queue, "two");
+
+            Broker.WaitUntil(() => logger.Received.Count == 2);
+            Assert.Equal(new[] { "one", "two" }, logger.Received);
+            channel.QueueDelete(target);
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace MQ.Tests
         }
 
         [Fact]
-        public void SendMessage_RefusesEmptyArgumentsAndUnknownTypes()
+        public void SendMessage_RefusesBadArgumentsAndSendsAgainAfterARefusedDeclare()
         {
             var queue = Broker.NewQueue();
             using var sender = new MessageSender(new RabbitMQConfig());
@@ -44,6 +44,12 @@ namespace MQ.Tests
             Assert.IsType<ArgumentException>(error.InnerException);
             Assert.Equal(1, sender.GetMetrics().Errors[queue]);
             Assert.False(sender.GetMetrics().MessagesSent.ContainsKey(queue));
+
+            // The queue exists as not durable, so the broker refuses this declare and closes the
+            // channel; the next send must not fail for it.
+            Assert.Throws<InvalidOperationException>(() => sender.SendMessage(queue, "m", MessageType.Default, isPersistent: true));
+            sender.SendMessage(queue, "m", MessageType.Default);
+            Assert.Equal(1, sender.GetMetrics().MessagesSent[queue]);
         }
 
         [Fact]
